@@ -11,6 +11,7 @@ namespace Rem
 	/// <summary>
 	/// Clase de condición
 	/// </summary>	
+	[TypeConverter(typeof(ConditionConverter))]
 	public class Condition : ICloneable
 	{		
 		/// <summary>

@@ -206,7 +206,7 @@ namespace Rem
                             i += 0x04;
                         }
                         //момент мощности и реактивной мощности
-                        if ((records.Configuration.Measure & (Measure.Power | Measure.ReactivePower)) == (Measure.Power | Measure.ReactivePower))
+                        if ((records.Configuration.Measure & (Measure.Power | Measure.ReactivePower)) != 0)
                         {
                             // This sign byte covers up to six values. Bits 0x01..0x04 are the
                             // active power signs for phases 1..3, and bits 0x08..0x20 are the
@@ -332,7 +332,7 @@ namespace Rem
                             }
                         }
                         //мощность и реактивная мощность
-                        if ((records.Configuration.Measure & (Measure.Power | Measure.ReactivePower)) == (Measure.Power | Measure.ReactivePower))
+                        if ((records.Configuration.Measure & (Measure.Power | Measure.ReactivePower)) != 0)
                         {
                             // Every power sub-block (average, minimum, maximum, momentary) starts
                             // with its own sign byte. That byte must be re-read before each
