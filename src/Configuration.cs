@@ -55,7 +55,10 @@ namespace Rem
             set
             {
                 if (this.interval != value)
+                {
                     this.interval = value;
+                    this.recordLength = Configuration.CalculateRecordLength(this.interval, this.measure, this.measureType);
+                }
             }
         }
 
@@ -229,8 +232,8 @@ namespace Rem
                 if (this.measureType != value)
                 {
                     this.measureType = value;
-                    // RecordLength is recalculated whenever measure or measure type changes, so it
-                    // matches the new record layout.
+                    // RecordLength is recalculated whenever interval, measure or measure type
+                    // changes, so it matches the new record layout.
                     this.recordLength = Configuration.CalculateRecordLength(this.interval, this.measure, this.measureType);
                 }
             }
@@ -252,8 +255,6 @@ namespace Rem
                 if (this.measure != value)
                 {
                     this.measure = value;
-                    // The current interval is used here, so interval should be set before measure
-                    // when the length has to reflect both.
                     this.recordLength = Configuration.CalculateRecordLength(this.interval, this.measure, this.measureType);
                 }
             }
@@ -807,9 +808,79 @@ namespace Rem
         /// <returns>Tablica bajtów reprezentujących konfiguracje w formacie R2X</returns>
         public byte[] ConvertToR2X()
         {
-            // The stored array itself is returned, not a copy. It is null for a configuration
-            // built without bytes.
-            return this.binaryRepresentation;
+            // The exact inverse of Configuration(byte[]). Bytes the constructor does not read are
+            // kept from the stored array, zero where there is none.
+            byte[] result = new byte[123];
+            if (this.binaryRepresentation != null)
+                Array.Copy(this.binaryRepresentation, result, Math.Min(this.binaryRepresentation.Length, result.Length));
+
+            // The description fills bytes 0 to 59, padded with spaces.
+            for (int i = 0; i < 60; i++)
+                result[i] = (byte)(i < this.description.Length ? this.description[i] : ' ');
+
+            // Bit 7 and the minutes, or the seconds with 0 for 250 ms.
+            if (this.interval == Interval.Minutes)
+                result[60] = (byte)(0x80 | (int)this.sampling.TotalMinutes);
+            else
+                result[60] = (byte)this.sampling.TotalSeconds;
+
+            // The same interleaving the constructor reads: minimums, maximums, then the triggers.
+            Configuration.SetSignMagnitude(result, 61, this.condition1.ValueMinimum);
+            Configuration.SetSignMagnitude(result, 63, this.condition2.ValueMinimum);
+            Configuration.SetSignMagnitude(result, 65, this.condition1.ValueMaximum);
+            Configuration.SetSignMagnitude(result, 67, this.condition2.ValueMaximum);
+            result[69] = (byte)this.condition1.Type;
+            result[70] = (byte)this.condition2.Type;
+
+            result[71] = (byte)this.currentTransformerTransmission;
+
+            Configuration.SetBcdDateTime(result, 72, this.start);
+            Configuration.SetBcdDateTime(result, 78, this.stop);
+
+            result[84] = Configuration.GetResolutionByte(this.voltageResolution);
+            result[85] = Configuration.GetResolutionByte(this.currentResolution);
+            result[86] = Configuration.GetResolutionByte(this.powerResolution);
+            result[87] = Configuration.GetResolutionByte(this.reactivePowerResolution);
+
+            result[88] = (byte)((int)this.measure | (int)this.measureType);
+            return result;
+        }
+
+        /// <summary>
+        /// Zapisuje wartość progu w postaci znak-moduł: bit 7 starszego bajtu to znak
+        /// </summary>
+        private static void SetSignMagnitude(byte[] bytes, int index, short value)
+        {
+            int magnitude = Math.Abs((int)value);
+            bytes[index] = (byte)magnitude;
+            bytes[index + 1] = (byte)(((magnitude >> 8) & 0x7F) | (value < 0 ? 0x80 : 0));
+        }
+
+        /// <summary>
+        /// Zapisuje datę i czas w BCD: sekunda, minuta, godzina, dzień, miesiąc, rok; 0xFF gdy pomiar automatyczny jest wyłączony
+        /// </summary>
+        private static void SetBcdDateTime(byte[] bytes, int index, DateTime value)
+        {
+            if (value == Configuration.AutomaticMeasureOff)
+            {
+                for (int i = 0; i < 6; i++)
+                    bytes[index + i] = 0xFF;
+                return;
+            }
+            bytes[index] = Bcd.FromDec(value.Second);
+            bytes[index + 1] = Bcd.FromDec(value.Minute);
+            bytes[index + 2] = Bcd.FromDec(value.Hour);
+            bytes[index + 3] = Bcd.FromDec(value.Day);
+            bytes[index + 4] = Bcd.FromDec(value.Month);
+            bytes[index + 5] = Bcd.FromDec(value.Year % 100);
+        }
+
+        /// <summary>
+        /// Bajt rodzielczości: bit 7 gdy wyłączona, poziom w dwóch najmłodszych bitach
+        /// </summary>
+        private static byte GetResolutionByte(Resolution resolution)
+        {
+            return (byte)((resolution.Active ? 0 : 0x80) | (resolution.Value & 0x03));
         }
 
         #endregion
@@ -817,12 +888,11 @@ namespace Rem
         #region Public Members
 
         /// <summary>
-        /// This returns the same array as ConvertToR2X. Property changes made after construction
-        /// are not written back into it.
+        /// Returns the same bytes as ConvertToR2X, built from the current property values.
         /// </summary>
         public byte[] Get()
         {
-            return this.binaryRepresentation;
+            return this.ConvertToR2X();
         }
 
         #endregion Public Members
