@@ -933,10 +933,7 @@ namespace Rem
 				{
 					try
 					{
-						// This assigns the field, not the local result. A successful read
-						// therefore replaces the component's configuration even before the caller
-						// compares it.
-						configuration = new Configuration(frame.Message);
+						result = new Configuration(frame.Message);
 						transmissionStatus = TransmissionStatus.Ok;
 					}
 					catch
@@ -949,9 +946,7 @@ namespace Rem
 				{ transmissionStatus = TransmissionStatus.TimeOut; }
 			catch (Exception)
 				{ transmissionStatus = TransmissionStatus.Error; }
-			// On failure this returns the configuration that was current before the call, not a
-			// fresh default.
-			return configuration;
+			return result;
 		}
 
 		/// <summary>
@@ -1679,7 +1674,7 @@ namespace Rem
 			// serialPort
 			// 
 			this.serialPort.BaudRate = 38400;
-			this.serialPort.PortName = "COM";
+			this.serialPort.PortName = "COM1";
 			this.serialPort.ReadTimeout = 1000;
 			this.serialPort.WriteTimeout = 1000;
 		}
