@@ -288,7 +288,7 @@ namespace Rem.Tests
 			rem.TransmissionEnd += (s, e) => ended.Set();
 			rem.GetRecords();
 			Await(ended);
-			Assert.Equal(1, rem.Records.Count);
+			Assert.Single(rem.Records);
 		}
 
 		[Fact]
