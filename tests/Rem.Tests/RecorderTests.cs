@@ -5,6 +5,9 @@ using System.Linq;
 using System.Threading;
 using Xunit;
 
+// The recorder tests time out on a busy machine, so no other test runs beside them.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Rem.Tests
 {
 	/// <summary>
