@@ -41,9 +41,7 @@ namespace Rem.Stubs
 					records.Add(record);
 				}
 			}
-			DateTime time = new DateTime(2000 + FromBcd(r2x[footer + 5]), FromBcd(r2x[footer + 4]), FromBcd(r2x[footer + 3]),
-				FromBcd(r2x[footer + 2]), FromBcd(r2x[footer + 1]), FromBcd(r2x[footer]));
-			clockOffset = time - DateTime.Now;
+			clockOffset = FromBcd(r2x, footer) - DateTime.Now;
 		}
 
 		/// <summary>
@@ -102,8 +100,7 @@ namespace Rem.Stubs
 			switch (command)
 			{
 				case 0:
-					clockOffset = new DateTime(2000 + FromBcd(message[5]), FromBcd(message[4]), FromBcd(message[3]),
-						FromBcd(message[2]), FromBcd(message[1]), FromBcd(message[0])) - DateTime.Now;
+					clockOffset = FromBcd(message, 0) - DateTime.Now;
 					return Frame(command, new byte[0]);
 				case 1:
 					DateTime now = Clock;
@@ -156,6 +153,15 @@ namespace Rem.Stubs
 		static int FromBcd(byte value)
 		{
 			return (value >> 4) * 10 + (value & 0x0F);
+		}
+
+		/// <summary>
+		///		Six BCD bytes: second, minute, hour, day, month, year from 2000.
+		/// </summary>
+		static DateTime FromBcd(byte[] bytes, int index)
+		{
+			return new DateTime(2000 + FromBcd(bytes[index + 5]), FromBcd(bytes[index + 4]), FromBcd(bytes[index + 3]),
+				FromBcd(bytes[index + 2]), FromBcd(bytes[index + 1]), FromBcd(bytes[index]));
 		}
 
 		static byte ToBcd(int value)

@@ -45,14 +45,15 @@ namespace Rem.Tests
 	{
 		const int Timeout = 15000;
 		readonly Cable cable = new Cable();
+		readonly byte[] memory = Samples.R2x(Samples.Configuration(1, Samples.SecondsMeasure, MeasureType.None),
+			Samples.SecondsRecord(0x30), Samples.SecondsRecord(0x31), Samples.SecondsRecord(0x32));
 		readonly CorruptingRecorder recorder;
 		readonly Rem2xx rem = new Rem2xx();
 
 		public RecorderTests()
 		{
 			Samples.UseInvariantCulture();
-			recorder = new CorruptingRecorder(Samples.R2x(Samples.Configuration(1, Samples.SecondsMeasure, MeasureType.None),
-				Samples.SecondsRecord(0x30), Samples.SecondsRecord(0x31), Samples.SecondsRecord(0x32)));
+			recorder = new CorruptingRecorder(memory);
 			recorder.AccumulatorVoltage = 11.85;
 			recorder.Start(cable.RecorderEnd);
 			rem.SerialPortName = cable.LibraryEnd;
@@ -269,10 +270,8 @@ namespace Rem.Tests
 
 				rem.SaveR2X(Path.Combine(folder, "records.r2x"));
 				byte[] r2x = File.ReadAllBytes(Path.Combine(folder, "records.r2x"));
-				byte[] expected = Samples.R2x(Samples.Configuration(1, Samples.SecondsMeasure, MeasureType.None),
-					Samples.SecondsRecord(0x30), Samples.SecondsRecord(0x31), Samples.SecondsRecord(0x32));
-				Assert.Equal(expected.Length, r2x.Length);
-				Assert.Equal(expected.Take(239), r2x.Take(239));
+				Assert.Equal(memory.Length, r2x.Length);
+				Assert.Equal(memory.Take(239), r2x.Take(239));
 				Assert.Equal(new byte[] { 3, 0, 0 }, r2x.Skip(245));
 				DateTime received = new DateTime(2000 + Bcd.ToDec(r2x[244]), Bcd.ToDec(r2x[243]), Bcd.ToDec(r2x[242]), Bcd.ToDec(r2x[241]), Bcd.ToDec(r2x[240]), Bcd.ToDec(r2x[239]));
 				Assert.InRange(received, DateTime.Now.AddMinutes(-1), DateTime.Now);
