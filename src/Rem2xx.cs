@@ -848,11 +848,7 @@ namespace Rem
 			{		
 				serialPort.BaseStream.Flush();
 				serialPort.Write(frame.Frame, 0, frame.Size);
-				byte[] buff = new byte[5];
-				// A single Read may return fewer than 5 bytes. In that case the remaining bytes of
-				// the buffer stay zero when the frame is built.
-				serialPort.Read(buff, 0, buff.Length);
-				frame = new CommunicationFrame(buff);
+				frame = ReadFrame(5);
 				transmissionStatus = frame.IsCrcOk ? TransmissionStatus.Ok : TransmissionStatus.CrcError;		
 				
 			}

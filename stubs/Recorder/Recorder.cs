@@ -86,10 +86,18 @@ namespace Rem.Stubs
 					serialPort.ReadByte();
 					byte[] reply = Answer(command, message);
 					if (reply != null)
-						serialPort.Write(reply, 0, reply.Length);
+						Write(reply, 0, reply.Length);
 				}
 				catch (TimeoutException) { }
 			}
+		}
+
+		/// <summary>
+		///		Writes a reply frame, or a part of it, to the port.
+		/// </summary>
+		protected virtual void Write(byte[] frame, int offset, int count)
+		{
+			serialPort.Write(frame, offset, count);
 		}
 
 		/// <summary>

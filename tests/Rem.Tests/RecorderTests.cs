@@ -12,12 +12,13 @@ namespace Rem.Tests
 {
 	/// <summary>
 	///		The test's own answers on the cable: the stand-in's replies, with a bad checksum on the
-	///		next replies to one command.
+	///		next replies to one command, and the replies to another written in two pieces.
 	/// </summary>
 	class CorruptingRecorder : Rem.Stubs.Recorder
 	{
 		byte command;
 		int count;
+		volatile int splitCommand = -1;
 
 		public CorruptingRecorder(byte[] r2x) : base(r2x) { }
 
@@ -38,6 +39,23 @@ namespace Rem.Tests
 				}
 			}
 			return reply;
+		}
+
+		public void SplitReplies(byte command)
+		{
+			splitCommand = command;
+		}
+
+		protected override void Write(byte[] frame, int offset, int count)
+		{
+			if (frame[1] != splitCommand)
+			{
+				base.Write(frame, offset, count);
+				return;
+			}
+			base.Write(frame, offset, 2);
+			Thread.Sleep(50);
+			base.Write(frame, offset + 2, count - 2);
 		}
 	}
 
@@ -206,6 +224,20 @@ namespace Rem.Tests
 			Assert.False(read.VoltageResolution.Active);
 			Assert.Equal(MeasureType.MinimumMaximum, read.MeasureType);
 			Assert.Equal(Configuration.CalculateRecordLength(Interval.Minutes, Samples.SecondsMeasure, MeasureType.MinimumMaximum), read.RecordLength);
+		}
+
+		[Fact]
+		public void ConfigurationIsSetWhenTheReplyArrivesInPieces()
+		{
+			Connect();
+			List<Rem2xx.TransmissionStatus> errors = new List<Rem2xx.TransmissionStatus>();
+			ManualResetEventSlim changed = new ManualResetEventSlim();
+			rem.TransmissionError += (s, e) => errors.Add(e.TransmissionStatus);
+			rem.ConfigurationChanged += (s, e) => changed.Set();
+			recorder.SplitReplies(9);
+			rem.SetConfiguration((Configuration)rem.Configuration.Clone());
+			Await(changed);
+			Assert.Empty(errors);
 		}
 
 		[Fact]
