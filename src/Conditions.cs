@@ -185,7 +185,7 @@ namespace Rem
 			{
 				if (culture == null) 
 				{
-					culture = CultureInfo.InvariantCulture;
+					culture = CultureInfo.CurrentCulture;
 				}
 				string s = (string)value;
 				// Text is split on the first character of the list separator, the same separator

@@ -80,9 +80,8 @@ namespace Rem
 				}
 				else if (Double.IsInfinity(result))
 				{
-					// Division by zero is capped at plus or minus 99.9; the positive branch is a
-					// float literal, so it is not exactly 99.9 once widened.
-					result = Double.IsPositiveInfinity(result) ? 99.90f : -99.90;
+					// Division by zero is capped at plus or minus 99.9.
+					result = Double.IsPositiveInfinity(result) ? 99.90 : -99.90;
 				}
 
 				return result;

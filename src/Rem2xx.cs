@@ -568,8 +568,8 @@ namespace Rem
 			{
 				while (true)
 				{
-					// Each polling pass holds the transmission lock, including the 700 ms sleep.
-					// Other requests can only run between passes.
+					// Each polling pass holds the transmission lock for its two requests. Other
+					// requests run during the 700 ms sleep between passes.
 					lock (transmission)
 					{
 						dateTime = InternalGetDateTime();
@@ -604,8 +604,8 @@ namespace Rem
 							this.info = info;
 							OnInfoChanged();
 						}
-						Thread.Sleep(700);
 					}
+					Thread.Sleep(700);
 				}
 			}
 			catch (ThreadAbortException) { }
@@ -693,7 +693,7 @@ namespace Rem
 			{
 				// Every public request raises the pending count here and lowers it in its
 				// completion callback. Disconnecting reports this count to its handlers.
-				transmissionsInProgress++;
+				Interlocked.Increment(ref transmissionsInProgress);
 				SetDateTimeDelegate asyncCall = new SetDateTimeDelegate(SetDateTimeTask);
 				asyncCall.BeginInvoke(dateTime, new AsyncCallback(SetDateTimeTaskCompleted), null);
 			}
@@ -742,7 +742,7 @@ namespace Rem
 		{
 			SetDateTimeDelegate caller = (SetDateTimeDelegate)((System.Runtime.Remoting.Messaging.AsyncResult)asyncResult).AsyncDelegate;
 			caller.EndInvoke(asyncResult);
-			transmissionsInProgress--;
+			Interlocked.Decrement(ref transmissionsInProgress);
 		}
 
 		DateTime InternalGetDateTime()
@@ -789,7 +789,7 @@ namespace Rem
 		{
 			if (isConnected)
 			{
-				transmissionsInProgress++;
+				Interlocked.Increment(ref transmissionsInProgress);
 				GetDateTimeDelegate asyncCall = new GetDateTimeDelegate(GetDateTimeTask);
 				asyncCall.BeginInvoke(new AsyncCallback(GetDateTimeTaskCompleted), null);
 			}
@@ -836,7 +836,7 @@ namespace Rem
 		{
 			GetDateTimeDelegate caller = (GetDateTimeDelegate)((System.Runtime.Remoting.Messaging.AsyncResult)asyncResult).AsyncDelegate;
 			caller.EndInvoke(asyncResult);
-			transmissionsInProgress--;
+			Interlocked.Decrement(ref transmissionsInProgress);
 		}
 		#endregion
 
@@ -868,7 +868,7 @@ namespace Rem
 		{
 			if (isConnected)
 			{
-				transmissionsInProgress++;
+				Interlocked.Increment(ref transmissionsInProgress);
 				SetConfigurationDelegate asyncCall = new SetConfigurationDelegate(SetConfigurationTask);
 				asyncCall.BeginInvoke(configuration, new AsyncCallback(SetConfigurationTaskCompleted), null);
 			}
@@ -914,7 +914,7 @@ namespace Rem
 		{
 			SetConfigurationDelegate caller = (SetConfigurationDelegate)((System.Runtime.Remoting.Messaging.AsyncResult)asyncResult).AsyncDelegate;
 			caller.EndInvoke(asyncResult);
-			transmissionsInProgress--;
+			Interlocked.Decrement(ref transmissionsInProgress);
 		}
 
 		Configuration InternalGetConfiguration()
@@ -952,7 +952,7 @@ namespace Rem
 		{
 			if (isConnected)
 			{
-				transmissionsInProgress++;
+				Interlocked.Increment(ref transmissionsInProgress);
 				GetConfigurationDelegate asyncCall = new GetConfigurationDelegate(GetConfigurationTask);
 				asyncCall.BeginInvoke(new AsyncCallback(GetConfigurationTaskCompleted), null);
 			}
@@ -999,7 +999,7 @@ namespace Rem
 		{
 			GetConfigurationDelegate caller = (GetConfigurationDelegate)((System.Runtime.Remoting.Messaging.AsyncResult)asyncResult).AsyncDelegate;
 			caller.EndInvoke(asyncResult);
-			transmissionsInProgress--;
+			Interlocked.Decrement(ref transmissionsInProgress);
 		}
 		#endregion
 		#region Info
@@ -1038,7 +1038,7 @@ namespace Rem
 		{
 			if (isConnected)
 			{
-				transmissionsInProgress++;
+				Interlocked.Increment(ref transmissionsInProgress);
 				GetInfoDelegate asyncCall = new GetInfoDelegate(GetInfoTask);
 				asyncCall.BeginInvoke(new AsyncCallback(GetInfoTaskCompleted), null);
 			}
@@ -1085,7 +1085,7 @@ namespace Rem
 		{
 			GetInfoDelegate caller = (GetInfoDelegate)((System.Runtime.Remoting.Messaging.AsyncResult)asyncResult).AsyncDelegate;
 			caller.EndInvoke(asyncResult);
-			transmissionsInProgress--;
+			Interlocked.Decrement(ref transmissionsInProgress);
 		}
 		#endregion
 
@@ -1150,7 +1150,7 @@ namespace Rem
 		{
 			if (isConnected)
 			{
-				transmissionsInProgress++;
+				Interlocked.Increment(ref transmissionsInProgress);
 				GetRecordsDelegate asyncCall = new GetRecordsDelegate(GetRecordsTask);
 				asyncCall.BeginInvoke(new AsyncCallback(GetRecordsTaskCompleted), null);
 			}
@@ -1247,7 +1247,7 @@ namespace Rem
 		{
 			GetRecordsDelegate caller = (GetRecordsDelegate)((System.Runtime.Remoting.Messaging.AsyncResult)asyncResult).AsyncDelegate;
 			caller.EndInvoke(asyncResult);
-			transmissionsInProgress--;
+			Interlocked.Decrement(ref transmissionsInProgress);
 		}
 		#endregion
 
@@ -1283,7 +1283,7 @@ namespace Rem
 		{
 			if (isConnected)
 			{
-				transmissionsInProgress++;
+				Interlocked.Increment(ref transmissionsInProgress);
 				SynchronizeDelegate asyncCall = new SynchronizeDelegate(SynchronizeTask);
 				asyncCall.BeginInvoke(new AsyncCallback(SynchronizeTaskCompleted), null);
 			}
@@ -1323,7 +1323,7 @@ namespace Rem
 		{
 			SynchronizeDelegate caller = (SynchronizeDelegate)((System.Runtime.Remoting.Messaging.AsyncResult)asyncResult).AsyncDelegate;
 			caller.EndInvoke(asyncResult);
-			transmissionsInProgress--;
+			Interlocked.Decrement(ref transmissionsInProgress);
 		}
 		#endregion
 
@@ -1367,7 +1367,7 @@ namespace Rem
 		{
 			if (isConnected)
 			{
-				transmissionsInProgress++;
+				Interlocked.Increment(ref transmissionsInProgress);
 				CheckAccumulatorChargeDelegate asyncCall = new CheckAccumulatorChargeDelegate(CheckAccumulatorChargeTask);
 				asyncCall.BeginInvoke(new AsyncCallback(CheckAccumulatorChargeTaskCompleted), null);
 			}
@@ -1408,7 +1408,7 @@ namespace Rem
 		{
 			CheckAccumulatorChargeDelegate caller = (CheckAccumulatorChargeDelegate)((System.Runtime.Remoting.Messaging.AsyncResult)asyncResult).AsyncDelegate;
 			caller.EndInvoke(asyncResult);
-			transmissionsInProgress--;
+			Interlocked.Decrement(ref transmissionsInProgress);
 		}
 		#endregion
 		#region Clear memory
@@ -1434,7 +1434,7 @@ namespace Rem
 		{
 			if (isConnected)
 			{
-				transmissionsInProgress++;
+				Interlocked.Increment(ref transmissionsInProgress);
 				ClearMemoryDelegate asyncCall = new ClearMemoryDelegate(ClearMemoryTask);
 				asyncCall.BeginInvoke(new AsyncCallback(ClearMemoryTaskCompleted), null);
 			}
@@ -1474,7 +1474,7 @@ namespace Rem
 		{
 			ClearMemoryDelegate caller = (ClearMemoryDelegate)((System.Runtime.Remoting.Messaging.AsyncResult)asyncResult).AsyncDelegate;
 			caller.EndInvoke(asyncResult);
-			transmissionsInProgress--;
+			Interlocked.Decrement(ref transmissionsInProgress);
 		}
 		#endregion
 

@@ -124,7 +124,7 @@ namespace Rem
             if (value is string)
             {
                 if (culture == null)
-                    culture = CultureInfo.InvariantCulture;
+                    culture = CultureInfo.CurrentCulture;
 
                 // The text is split on the first character of the culture's list separator. "True,
                 // 2" with a comma separator becomes "True" and " 2", and both Parse calls accept
@@ -158,9 +158,7 @@ namespace Rem
 
             if (destinationType == typeof(string))
             {
-                // When no culture is given, output uses the current culture but input uses the
-                // invariant one. Text produced under a culture whose list separator is not a comma
-                // will not parse back without a culture.
+                // When no culture is given, output uses the current culture, as input does.
                 if (culture == null)
                     culture = CultureInfo.CurrentCulture;
                 return pt.Active.ToString() + culture.TextInfo.ListSeparator + " " + pt.Value.ToString();

@@ -165,6 +165,21 @@ namespace Rem.Tests
 		}
 
 		[Fact]
+		public void RequestsAreAnsweredWithoutWaitingOutThePollingPause()
+		{
+			Connect();
+			ManualResetEventSlim tested = new ManualResetEventSlim();
+			rem.AccumulatorTestCompleted += (s, e) => tested.Set();
+			System.Diagnostics.Stopwatch watch = System.Diagnostics.Stopwatch.StartNew();
+			for (int i = 0; i < 10; i++)
+			{
+				rem.CheckAccumulatorCharge();
+				Await(tested);
+			}
+			Assert.InRange(watch.ElapsedMilliseconds, 0, 2000);
+		}
+
+		[Fact]
 		public void RecorderGoneWhileConnectedDisconnectsAsDeviceRemoved()
 		{
 			Connect();
