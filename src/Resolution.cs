@@ -129,14 +129,14 @@ namespace Rem
                 // The text is split on the first character of the culture's list separator. "True,
                 // 2" with a comma separator becomes "True" and " 2", and both Parse calls accept
                 // the surrounding whitespace.
-                string[] v = ((string)value).Split(culture.TextInfo.ListSeparator[0]);
+                string[] parts = ((string)value).Split(culture.TextInfo.ListSeparator[0]);
                 // Any text that does not split into exactly two parts falls through to the base
                 // converter, which throws for strings.
-                if (v.Length == 2)
+                if (parts.Length == 2)
                 {
-                    bool x0 = bool.Parse(v[0]);
-                    int x1 = int.Parse(v[1]);
-                    return new Resolution(x0, x1);
+                    bool active = bool.Parse(parts[0]);
+                    int level = int.Parse(parts[1]);
+                    return new Resolution(active, level);
                 }
                 else
                     return base.ConvertFrom(context, culture, value);
@@ -154,14 +154,14 @@ namespace Rem
 
         public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType)
         {
-            Resolution pt = (Resolution)value;
+            Resolution resolution = (Resolution)value;
 
             if (destinationType == typeof(string))
             {
                 // When no culture is given, output uses the current culture, as input does.
                 if (culture == null)
                     culture = CultureInfo.CurrentCulture;
-                return pt.Active.ToString() + culture.TextInfo.ListSeparator + " " + pt.Value.ToString();
+                return resolution.Active.ToString() + culture.TextInfo.ListSeparator + " " + resolution.Value.ToString();
             }
             else
                 if (destinationType == typeof(InstanceDescriptor))
@@ -170,7 +170,7 @@ namespace Rem
                     // Removing that constructor falls back to the base converter.
                     ConstructorInfo ctor = value.GetType().GetConstructor(new Type[] { typeof(bool), typeof(int) });
                     if (ctor != null)
-                        return new InstanceDescriptor(ctor, new object[] { pt.Active, pt.Value });
+                        return new InstanceDescriptor(ctor, new object[] { resolution.Active, resolution.Value });
                     else
                         return base.ConvertTo(context, culture, value, destinationType);
                 }
