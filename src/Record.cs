@@ -134,12 +134,12 @@ namespace Rem
             recordEvent = Event.NoEvent;
             // Bit 7 of the seconds byte means Suspend, and bit 7 of the minutes byte means Resume.
             // This is why those bytes are masked with 0x7F above.
-            if ((record[0] & 0x80) != 0) recordEvent = (Event)((byte)recordEvent | (byte)Event.Suspend);
-            if ((record[1] & 0x80) != 0) recordEvent = (Event)((byte)recordEvent | (byte)Event.Resume);
+            if ((record[0] & 0x80) != 0) recordEvent = recordEvent | Event.Suspend;
+            if ((record[1] & 0x80) != 0) recordEvent = recordEvent | Event.Resume;
             // Bits 7 and 6 of the hour byte mean Start and Stop. That leaves only six bits,
             // through the 0x3F mask, for the BCD hour.
-            if ((record[2] & 0x80) != 0) recordEvent = (Event)((byte)recordEvent | (byte)Event.Start);
-            if ((record[2] & 0x40) != 0) recordEvent = (Event)((byte)recordEvent | (byte)Event.Stop);
+            if ((record[2] & 0x80) != 0) recordEvent = recordEvent | Event.Start;
+            if ((record[2] & 0x40) != 0) recordEvent = recordEvent | Event.Stop;
 
             // The seconds interval stores momentary values only. Every other interval value falls
             // to default, which decodes the averaged layout with optional min/max and momentary
@@ -157,7 +157,7 @@ namespace Rem
                             // Each energy field is 5 bytes: four mantissa bytes plus a signed
                             // power-of-ten exponent in the fifth byte. The exponent is cast to
                             // sbyte, so 0xFE means -2.
-                            int jj10 = ((sbyte)record[i + 4]);
+                            int exponent = ((sbyte)record[i + 4]);
                             // Seven decimal digits come from BCD, with the high digit in the low
                             // nibble of byte i+3. Bit 7 of that byte is the sign. For example,
                             // bytes 56 34 12 87 give -(7*1000000 + 12*10000 + 34*100 + 56) =
@@ -167,19 +167,19 @@ namespace Rem
                             10000 + Bcd.ToDec(record[i + 1]) * 100 + Bcd.ToDec(record[i]));
                             // Continuing the example with exponent -2 and a transmission value of
                             // 1: -7123456 * 0.01 / 1000 = -71.23456.
-                            phase1.Energy = energy * Math.Pow(10, jj10) * records.Configuration.CurrentTransformerTransmissionValue / 1000;
+                            phase1.Energy = energy * Math.Pow(10, exponent) * records.Configuration.CurrentTransformerTransmissionValue / 1000;
                             i += 0x05;
-                            jj10 = ((sbyte)record[i + 4]);
+                            exponent = ((sbyte)record[i + 4]);
                             energy = ((record[i + 3] & 0x80) != 0 ? -1 : 1) *
                             (Bcd.ToDec((byte)(record[i + 3] & 0x0F)) * 1000000 + Bcd.ToDec(record[i + 2]) *
                             10000 + Bcd.ToDec(record[i + 1]) * 100 + Bcd.ToDec(record[i]));
-                            phase2.Energy = energy * Math.Pow(10, jj10) * records.Configuration.CurrentTransformerTransmissionValue / 1000;
+                            phase2.Energy = energy * Math.Pow(10, exponent) * records.Configuration.CurrentTransformerTransmissionValue / 1000;
                             i += 0x05;
-                            jj10 = ((sbyte)record[i + 4]);
+                            exponent = ((sbyte)record[i + 4]);
                             energy = ((record[i + 3] & 0x80) != 0 ? -1 : 1) *
                             (Bcd.ToDec((byte)(record[i + 3] & 0x0F)) * 1000000 + Bcd.ToDec(record[i + 2]) *
                             10000 + Bcd.ToDec(record[i + 1]) * 100 + Bcd.ToDec(record[i]));
-                            phase3.Energy = energy * Math.Pow(10, jj10) * records.Configuration.CurrentTransformerTransmissionValue / 1000;
+                            phase3.Energy = energy * Math.Pow(10, exponent) * records.Configuration.CurrentTransformerTransmissionValue / 1000;
                             i += 0x05;
                         }
                         //момент напряжения
@@ -211,7 +211,7 @@ namespace Rem
                             // This sign byte covers up to six values. Bits 0x01..0x04 are the
                             // active power signs for phases 1..3, and bits 0x08..0x20 are the
                             // reactive power signs.
-                            byte mpr = record[i];
+                            byte powerSigns = record[i];
                             i++;
                             if ((records.Configuration.Measure & Measure.Power) == Measure.Power)
                             {
@@ -219,16 +219,16 @@ namespace Rem
                                 // i+3 (0x03, 0x0C, 0x30), each shifted up to bit 8. For example,
                                 // phase 3 with bits 0x10 and a low byte of 44 gives 256 + 44 =
                                 // 300, and 300 * 250 * 1 / 1000 = 75.0.
-                                phase1.MomentaryActivePower = ((mpr & 0x01) != 0 ? -1 : 1) * (((record[i + 3] & 0x03) << 8) + record[i]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
-                                phase2.MomentaryActivePower = ((mpr & 0x02) != 0 ? -1 : 1) * (((record[i + 3] & 0x0C) << 6) + record[i + 1]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
-                                phase3.MomentaryActivePower = ((mpr & 0x04) != 0 ? -1 : 1) * (((record[i + 3] & 0x30) << 4) + record[i + 2]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                phase1.MomentaryActivePower = ((powerSigns & 0x01) != 0 ? -1 : 1) * (((record[i + 3] & 0x03) << 8) + record[i]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                phase2.MomentaryActivePower = ((powerSigns & 0x02) != 0 ? -1 : 1) * (((record[i + 3] & 0x0C) << 6) + record[i + 1]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                phase3.MomentaryActivePower = ((powerSigns & 0x04) != 0 ? -1 : 1) * (((record[i + 3] & 0x30) << 4) + record[i + 2]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
                                 i += 0x04;
                             }
                             if ((records.Configuration.Measure & Measure.ReactivePower) == Measure.ReactivePower)
                             {
-                                phase1.MomentaryReactivePower = ((mpr & 0x08) != 0 ? -1 : 1) * (((record[i + 3] & 0x03) << 8) + record[i]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
-                                phase2.MomentaryReactivePower = ((mpr & 0x10) != 0 ? -1 : 1) * (((record[i + 3] & 0x0C) << 6) + record[i + 1]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
-                                phase3.MomentaryReactivePower = ((mpr & 0x20) != 0 ? -1 : 1) * (((record[i + 3] & 0x30) << 4) + record[i + 2]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                phase1.MomentaryReactivePower = ((powerSigns & 0x08) != 0 ? -1 : 1) * (((record[i + 3] & 0x03) << 8) + record[i]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                phase2.MomentaryReactivePower = ((powerSigns & 0x10) != 0 ? -1 : 1) * (((record[i + 3] & 0x0C) << 6) + record[i + 1]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                phase3.MomentaryReactivePower = ((powerSigns & 0x20) != 0 ? -1 : 1) * (((record[i + 3] & 0x30) << 4) + record[i + 2]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
                                 i += 0x04;
                             }
                         }
@@ -248,27 +248,27 @@ namespace Rem
                         if ((records.Configuration.Measure & Measure.Energy) == Measure.Energy)
                         {
                             // фаза 1
-                            int jj10 = ((sbyte)record[i + 4]);
+                            int exponent = ((sbyte)record[i + 4]);
                             // The energy decoding is identical to the seconds layout: 5 bytes per
                             // phase, 15 in total.
                             double energy = ((record[i + 3] & 0x80) != 0 ? -1 : 1) *
                             (Bcd.ToDec((byte)(record[i + 3] & 0x0F)) * 1000000 + Bcd.ToDec(record[i + 2]) *
                             10000 + Bcd.ToDec(record[i + 1]) * 100 + Bcd.ToDec(record[i]));
-                            phase1.Energy = energy * Math.Pow(10, jj10) * records.Configuration.CurrentTransformerTransmissionValue / 1000;
+                            phase1.Energy = energy * Math.Pow(10, exponent) * records.Configuration.CurrentTransformerTransmissionValue / 1000;
                             i += 0x05;
                             // фаза 2
-                            jj10 = ((sbyte)record[i + 4]);
+                            exponent = ((sbyte)record[i + 4]);
                             energy = ((record[i + 3] & 0x80) != 0 ? -1 : 1) *
                             (Bcd.ToDec((byte)(record[i + 3] & 0x0F)) * 1000000 + Bcd.ToDec(record[i + 2]) *
                             10000 + Bcd.ToDec(record[i + 1]) * 100 + Bcd.ToDec(record[i]));
-                            phase2.Energy = energy * Math.Pow(10, jj10) * records.Configuration.CurrentTransformerTransmissionValue / 1000;
+                            phase2.Energy = energy * Math.Pow(10, exponent) * records.Configuration.CurrentTransformerTransmissionValue / 1000;
                             i += 0x05;
                             // фаза 3
-                            jj10 = ((sbyte)record[i + 4]);
+                            exponent = ((sbyte)record[i + 4]);
                             energy = ((record[i + 3] & 0x80) != 0 ? -1 : 1) *
                             (Bcd.ToDec((byte)(record[i + 3] & 0x0F)) * 1000000 + Bcd.ToDec(record[i + 2]) *
                             10000 + Bcd.ToDec(record[i + 1]) * 100 + Bcd.ToDec(record[i]));
-                            phase3.Energy = energy * Math.Pow(10, jj10) * records.Configuration.CurrentTransformerTransmissionValue / 1000;
+                            phase3.Energy = energy * Math.Pow(10, exponent) * records.Configuration.CurrentTransformerTransmissionValue / 1000;
                             i += 0x05;
                         }
                         //среднее напряжение
@@ -337,75 +337,75 @@ namespace Rem
                             // Every power sub-block (average, minimum, maximum, momentary) starts
                             // with its own sign byte. That byte must be re-read before each
                             // sub-block and skipped with i++.
-                            byte pr = record[i];
+                            byte powerSigns = record[i];
                             i++;
                             if ((records.Configuration.Measure & Measure.Power) == Measure.Power)
                             {
-                                phase1.AverageActivePower = ((pr & 0x01) != 0 ? -1 : 1) * (((record[i + 3] & 0x03) << 8) + record[i]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
-                                phase2.AverageActivePower = ((pr & 0x02) != 0 ? -1 : 1) * (((record[i + 3] & 0x0C) << 6) + record[i + 1]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
-                                phase3.AverageActivePower = ((pr & 0x04) != 0 ? -1 : 1) * (((record[i + 3] & 0x30) << 4) + record[i + 2]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                phase1.AverageActivePower = ((powerSigns & 0x01) != 0 ? -1 : 1) * (((record[i + 3] & 0x03) << 8) + record[i]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                phase2.AverageActivePower = ((powerSigns & 0x02) != 0 ? -1 : 1) * (((record[i + 3] & 0x0C) << 6) + record[i + 1]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                phase3.AverageActivePower = ((powerSigns & 0x04) != 0 ? -1 : 1) * (((record[i + 3] & 0x30) << 4) + record[i + 2]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
                                 i += 0x04;
                             }
                             if ((records.Configuration.Measure & Measure.ReactivePower) == Measure.ReactivePower)
                             {
-                                phase1.AverageReactivePower = ((pr & 0x08) != 0 ? -1 : 1) * (((record[i + 3] & 0x03) << 8) + record[i]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
-                                phase2.AverageReactivePower = ((pr & 0x10) != 0 ? -1 : 1) * (((record[i + 3] & 0x0C) << 6) + record[i + 1]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
-                                phase3.AverageReactivePower = ((pr & 0x20) != 0 ? -1 : 1) * (((record[i + 3] & 0x30) << 4) + record[i + 2]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                phase1.AverageReactivePower = ((powerSigns & 0x08) != 0 ? -1 : 1) * (((record[i + 3] & 0x03) << 8) + record[i]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                phase2.AverageReactivePower = ((powerSigns & 0x10) != 0 ? -1 : 1) * (((record[i + 3] & 0x0C) << 6) + record[i + 1]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                phase3.AverageReactivePower = ((powerSigns & 0x20) != 0 ? -1 : 1) * (((record[i + 3] & 0x30) << 4) + record[i + 2]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
                                 i += 0x04;
                             }
                             if ((records.Configuration.MeasureType & MeasureType.MinimumMaximum) == MeasureType.MinimumMaximum)
                             {
                                 // The minimum and maximum sub-blocks each have their own sign
                                 // byte, so two more bytes are read in this branch.
-                                pr = record[i];
+                                powerSigns = record[i];
                                 i++;
                                 if ((records.Configuration.Measure & Measure.Power) == Measure.Power)
                                 {
-                                    phase1.MinimumActivePower = ((pr & 0x01) != 0 ? -1 : 1) * (((record[i + 3] & 0x03) << 8) + record[i]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
-                                    phase2.MinimumActivePower = ((pr & 0x02) != 0 ? -1 : 1) * (((record[i + 3] & 0x0C) << 6) + record[i + 1]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
-                                    phase3.MinimumActivePower = ((pr & 0x04) != 0 ? -1 : 1) * (((record[i + 3] & 0x30) << 4) + record[i + 2]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                    phase1.MinimumActivePower = ((powerSigns & 0x01) != 0 ? -1 : 1) * (((record[i + 3] & 0x03) << 8) + record[i]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                    phase2.MinimumActivePower = ((powerSigns & 0x02) != 0 ? -1 : 1) * (((record[i + 3] & 0x0C) << 6) + record[i + 1]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                    phase3.MinimumActivePower = ((powerSigns & 0x04) != 0 ? -1 : 1) * (((record[i + 3] & 0x30) << 4) + record[i + 2]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
                                     i += 0x04;
                                 }
                                 if ((records.Configuration.Measure & Measure.ReactivePower) == Measure.ReactivePower)
                                 {
-                                    phase1.MinimumReactivePower = ((pr & 0x08) != 0 ? -1 : 1) * (((record[i + 3] & 0x03) << 8) + record[i]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
-                                    phase2.MinimumReactivePower = ((pr & 0x10) != 0 ? -1 : 1) * (((record[i + 3] & 0x0C) << 6) + record[i + 1]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
-                                    phase3.MinimumReactivePower = ((pr & 0x20) != 0 ? -1 : 1) * (((record[i + 3] & 0x30) << 4) + record[i + 2]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                    phase1.MinimumReactivePower = ((powerSigns & 0x08) != 0 ? -1 : 1) * (((record[i + 3] & 0x03) << 8) + record[i]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                    phase2.MinimumReactivePower = ((powerSigns & 0x10) != 0 ? -1 : 1) * (((record[i + 3] & 0x0C) << 6) + record[i + 1]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                    phase3.MinimumReactivePower = ((powerSigns & 0x20) != 0 ? -1 : 1) * (((record[i + 3] & 0x30) << 4) + record[i + 2]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
                                     i += 0x04;
                                 }
-                                pr = record[i];
+                                powerSigns = record[i];
                                 i++;
                                 if ((records.Configuration.Measure & Measure.Power) == Measure.Power)
                                 {
-                                    phase1.MaximumActivePower = ((pr & 0x01) != 0 ? -1 : 1) * (((record[i + 3] & 0x03) << 8) + record[i]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
-                                    phase2.MaximumActivePower = ((pr & 0x02) != 0 ? -1 : 1) * (((record[i + 3] & 0x0C) << 6) + record[i + 1]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
-                                    phase3.MaximumActivePower = ((pr & 0x04) != 0 ? -1 : 1) * (((record[i + 3] & 0x30) << 4) + record[i + 2]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                    phase1.MaximumActivePower = ((powerSigns & 0x01) != 0 ? -1 : 1) * (((record[i + 3] & 0x03) << 8) + record[i]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                    phase2.MaximumActivePower = ((powerSigns & 0x02) != 0 ? -1 : 1) * (((record[i + 3] & 0x0C) << 6) + record[i + 1]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                    phase3.MaximumActivePower = ((powerSigns & 0x04) != 0 ? -1 : 1) * (((record[i + 3] & 0x30) << 4) + record[i + 2]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
                                     i += 0x04;
                                 }
                                 if ((records.Configuration.Measure & Measure.ReactivePower) == Measure.ReactivePower)
                                 {
-                                    phase1.MaximumReactivePower = ((pr & 0x08) != 0 ? -1 : 1) * (((record[i + 3] & 0x03) << 8) + record[i]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
-                                    phase2.MaximumReactivePower = ((pr & 0x10) != 0 ? -1 : 1) * (((record[i + 3] & 0x0C) << 6) + record[i + 1]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
-                                    phase3.MaximumReactivePower = ((pr & 0x20) != 0 ? -1 : 1) * (((record[i + 3] & 0x30) << 4) + record[i + 2]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                    phase1.MaximumReactivePower = ((powerSigns & 0x08) != 0 ? -1 : 1) * (((record[i + 3] & 0x03) << 8) + record[i]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                    phase2.MaximumReactivePower = ((powerSigns & 0x10) != 0 ? -1 : 1) * (((record[i + 3] & 0x0C) << 6) + record[i + 1]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                    phase3.MaximumReactivePower = ((powerSigns & 0x20) != 0 ? -1 : 1) * (((record[i + 3] & 0x30) << 4) + record[i + 2]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
                                     i += 0x04;
                                 }
                             }
                             if ((records.Configuration.MeasureType & MeasureType.Momentary) == MeasureType.Momentary)
                             {
-                                pr = record[i];
+                                powerSigns = record[i];
                                 i++;
                                 if ((records.Configuration.Measure & Measure.Power) == Measure.Power)
                                 {
-                                    phase1.MomentaryActivePower = ((pr & 0x01) != 0 ? -1 : 1) * (((record[i + 3] & 0x03) << 8) + record[i]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
-                                    phase2.MomentaryActivePower = ((pr & 0x02) != 0 ? -1 : 1) * (((record[i + 3] & 0x0C) << 6) + record[i + 1]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
-                                    phase3.MomentaryActivePower = ((pr & 0x04) != 0 ? -1 : 1) * (((record[i + 3] & 0x30) << 4) + record[i + 2]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                    phase1.MomentaryActivePower = ((powerSigns & 0x01) != 0 ? -1 : 1) * (((record[i + 3] & 0x03) << 8) + record[i]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                    phase2.MomentaryActivePower = ((powerSigns & 0x02) != 0 ? -1 : 1) * (((record[i + 3] & 0x0C) << 6) + record[i + 1]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                    phase3.MomentaryActivePower = ((powerSigns & 0x04) != 0 ? -1 : 1) * (((record[i + 3] & 0x30) << 4) + record[i + 2]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
                                     i += 0x04;
                                 }
                                 if ((records.Configuration.Measure & Measure.ReactivePower) == Measure.ReactivePower)
                                 {
-                                    phase1.MomentaryReactivePower = ((pr & 0x08) != 0 ? -1 : 1) * (((record[i + 3] & 0x03) << 8) + record[i]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
-                                    phase2.MomentaryReactivePower = ((pr & 0x10) != 0 ? -1 : 1) * (((record[i + 3] & 0x0C) << 6) + record[i + 1]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
-                                    phase3.MomentaryReactivePower = ((pr & 0x20) != 0 ? -1 : 1) * (((record[i + 3] & 0x30) << 4) + record[i + 2]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                    phase1.MomentaryReactivePower = ((powerSigns & 0x08) != 0 ? -1 : 1) * (((record[i + 3] & 0x03) << 8) + record[i]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                    phase2.MomentaryReactivePower = ((powerSigns & 0x10) != 0 ? -1 : 1) * (((record[i + 3] & 0x0C) << 6) + record[i + 1]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
+                                    phase3.MomentaryReactivePower = ((powerSigns & 0x20) != 0 ? -1 : 1) * (((record[i + 3] & 0x30) << 4) + record[i + 2]) * 250 * records.Configuration.CurrentTransformerTransmissionValue / 1000d;
                                     i += 0x04;
                                 }
                             }
