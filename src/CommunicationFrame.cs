@@ -92,7 +92,7 @@ namespace Rem
                 {
                     // The length is big-endian. For example, bytes 0x01 and 0x02 give 258, so the
                     // frame must be 263 bytes.
-                    int messageLength = (Convert.ToInt32(frame[2]) << 8) + frame[3];
+                    int messageLength = (frame[2] << 8) + frame[3];
                     if (frame.Length - 5 == messageLength)
                     {
                         this.startOfHeader = frame[0];

@@ -651,7 +651,6 @@ namespace Rem
 		// Internal delegate function callback.
 		void DisconnectTaskCompleted(IAsyncResult asyncResult)
 		{
-			DisconnectDelegate caller = (DisconnectDelegate)((System.Runtime.Remoting.Messaging.AsyncResult)asyncResult).AsyncDelegate;
 			OnDisconnected(new DisconnectedEventArgs(DisconnectReason.DisconnectedByUser));
 		}
 		#endregion
@@ -1204,7 +1203,7 @@ namespace Rem
 						{
 							// A timeout offers only Retry or stop. The Ignore options apply only
 							// to other errors.
-							errorArgs = new Rem2xx.TransmissionErrorEventArgs(transmissionStatus);
+							errorArgs = new TransmissionErrorEventArgs(transmissionStatus);
 							OnTransmissionError(errorArgs);
 							if (errorArgs.Retry)
 								i--;
@@ -1217,7 +1216,7 @@ namespace Rem
 							// records without raising the event.
 							if (!ignoreToAll)
 							{
-								errorArgs = new Rem2xx.TransmissionErrorEventArgs(transmissionStatus);
+								errorArgs = new TransmissionErrorEventArgs(transmissionStatus);
 								OnTransmissionError(errorArgs);
 								if (errorArgs.Cancel)
 									break;
