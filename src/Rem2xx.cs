@@ -491,8 +491,7 @@ namespace Rem
 			try
 			{
 				serialPort.Open();
-				// This waits one second after opening before the first request; the shown code
-				// gives no reason.
+				// This waits one second after opening, before the first request.
 				Thread.Sleep(1000);
 				// The configuration is read first, before any other step. Each step must return
 				// Ok, otherwise the port is closed and the connection fails.
